@@ -199,8 +199,9 @@ namespace NAnt.Core
 						Properties[task["name"]] = task["value"];
 						break;
 					case "echo":
-						Console.WriteLine(task["message"]);
-						Fire((l, e) => l.MessageLogged(this, e), new BuildEventArgs { Task = task, Message = task["message"], MessageLevel = Level.Info });
+						string message = task["message"];
+						Console.WriteLine(message);
+						Fire((l, e) => l.MessageLogged(this, e), new BuildEventArgs { Task = task, Message = message, MessageLevel = Level.Info });
 						break;
 					case "fail":
 						throw new BuildException(task["message"], task.Location);
