@@ -55,10 +55,12 @@ namespace NAntBuilder.Debugger
 			string line;
 			while (!string.IsNullOrEmpty(line = Console.ReadLine())) {
 				PropertyInfo property = service.Properties.FirstOrDefault(p => line.StartsWith(p.Name + "="));
-				try {
+				if (property == null)
+					Console.WriteLine("No property " + line);
+				else try {
 					property.Value = line.Substring(property.Name.Length + 1);
 				} catch (Exception ex) {
-					Console.WriteLine(property == null ? "No property " + line : ex.Message);
+					Console.WriteLine(ex.Message);
 				}
 			}
 			service.CanContinue = true;
